@@ -8,6 +8,14 @@ using UnityEngine.Networking;
 
 namespace BoomboxController;
 
+// The game's per-frame hover check marks the boombox the local player looks at, for the volume keys.
+[HarmonyLib.HarmonyPatch(typeof(PlayerControllerB), "SetHoverTipAndCurrentInteractTrigger")]
 public class GrabbleBoombox
 {
+    private static void Postfix(PlayerControllerB __instance)
+    {
+        if (GameNetworkManager.Instance == null || __instance != GameNetworkManager.Instance.localPlayerController || __instance.lookingAt == null) return;
+        var player = __instance.lookingAt.GetComponent<Boombox.BoomboxTrackPlayer>();
+        if (player != null) Boombox.BoomboxTrackPlayer.MarkHovered(player);
+    }
 }

@@ -5,6 +5,7 @@ using System.Linq;
 using BoomboxController.Audio;
 using BoomboxController.Boombox;
 using BoomboxController.Core;
+using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Collections;
 using Unity.Netcode;
