@@ -68,7 +68,9 @@ namespace BepInEx.Configuration
                         _raw[(section, line.Substring(0, line.IndexOf('=')).Trim())] = line.Substring(line.IndexOf('=') + 1).Trim();
                 }
             }
-            if (saveOnInit) Save();
+            // The loader writes the file at creation only when there is none yet: a save before any
+            // Bind would drop the descriptions of the entries already in it.
+            else if (saveOnInit) Save();
         }
 
         public string ConfigFilePath { get; }
