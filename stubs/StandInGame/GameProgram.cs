@@ -240,6 +240,10 @@ namespace StandInGame
 
                     pressed.ItemActivate(!pressed.isBeingUsed);
                     break;
+                case "drain":
+                    // The battery runs out during the next frame, as after a long use.
+                    Box(rest).insertedBattery.charge = 0f;
+                    break;
                 case "grab":
                     BoomboxItem grabbed = Box(rest);
                     grabbed.playerHeldBy = local;
