@@ -34,6 +34,9 @@ namespace StandInGame
         {
             string dir = Path.Combine(Directory.GetCurrentDirectory(), "game");
             int hostPort = 0, clientPort = 0;
+            // A game without the loader, as a player without the mod has.
+            bool vanilla = args.Contains("--vanilla");
+            args = args.Where(a => a != "--vanilla").ToArray();
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -41,11 +44,11 @@ namespace StandInGame
                     case "--game": dir = Path.GetFullPath(args[i + 1]); break;
                     case "--host": hostPort = int.Parse(args[i + 1]); break;
                     case "--client": clientPort = int.Parse(args[i + 1]); break;
-                    default: Console.Error.WriteLine("usage: StandInGame [--game DIR] [--host PORT | --client PORT]"); return 2;
+                    default: Console.Error.WriteLine("usage: StandInGame [--game DIR] [--host PORT | --client PORT] [--vanilla]"); return 2;
                 }
             }
 
-            Setup(dir, hostPort, clientPort);
+            Setup(dir, hostPort, clientPort, vanilla);
             // Actions come from another thread but run on the main thread between frames.
             var actions = new ConcurrentQueue<string>();
             new Thread(() =>
@@ -85,7 +88,7 @@ namespace StandInGame
         }
 
         // Installs and loads the plug-in, builds the scene and starts the network; the scene starts with the first frame.
-        public static void Setup(string gameDir, int hostPort = 0, int clientPort = 0)
+        public static void Setup(string gameDir, int hostPort = 0, int clientPort = 0, bool vanilla = false)
         {
             Paths.SetGameRoot(gameDir);
             string pluginDir = Path.Combine(Paths.PluginPath, "BoomboxController");
@@ -100,7 +103,10 @@ namespace StandInGame
             }
 
             // The loader runs before the game's scene exists.
-            Chainloader.LoadPlugins();
+            if (!vanilla)
+            {
+                Chainloader.LoadPlugins();
+            }
 
             NetworkManager net = new GameObject("NetworkManager").AddComponent<NetworkManager>();
             GameNetworkManager gameNet = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
