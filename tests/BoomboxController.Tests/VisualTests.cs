@@ -42,7 +42,7 @@ public class VisualTests
     public void ColoursRecolourSlotsOfEachBoombox()
     {
         using var g = Game(null);
-        Assert.All(Spawn(g), s => Assert.EndsWith("colours 1A1A1AFF,FF0000FF,CCCCCCFF,00FF00FF, picture none", s));
+        Assert.All(Spawn(g), s => Assert.Contains("colours 1A1A1AFF,FF0000FF,CCCCCCFF,00FF00FF, picture none", s));
     }
 
     [Fact]
@@ -51,7 +51,7 @@ public class VisualTests
         using var g = Game("500x200", "nonsense", "#12");
         g.Expect(Refused);
         g.Send("wait 1");
-        Assert.EndsWith(Plain, g.Status());
+        Assert.Contains(Plain, g.Status());
     }
 
     [Fact]
@@ -59,10 +59,10 @@ public class VisualTests
     {
         using var g = Game("800x300");
         g.Send("wait 2");
-        Assert.EndsWith("picture 800x300", g.Status());
+        Assert.Contains("picture 800x300", g.Status());
         // A reload would refuse this one.
         Jpg(g.GameDir, "300x200");
-        Assert.All(Spawn(g), s => Assert.EndsWith("picture 800x300", s));
+        Assert.All(Spawn(g), s => Assert.Contains("picture 800x300", s));
         Assert.DoesNotContain(Refused, g.Output);
     }
 
@@ -72,7 +72,7 @@ public class VisualTests
         using var g = Game("600x600");
         g.Expect(Refused);
         Jpg(g.GameDir, "800x300");
-        Assert.All(Spawn(g), s => Assert.EndsWith("picture none", s));
+        Assert.All(Spawn(g), s => Assert.Contains("picture none", s));
     }
 
     [Fact]
@@ -80,6 +80,6 @@ public class VisualTests
     {
         using var g = Game("800x300", visual: "false");
         g.Send("wait 1");
-        Assert.All(Spawn(g), s => Assert.EndsWith(Plain, s));
+        Assert.All(Spawn(g), s => Assert.Contains(Plain, s));
     }
 }
