@@ -91,8 +91,9 @@ public class AudioTests
         Put(h, "p", "a.ogg", Path.Combine(Media.Dir, "mix", "n2.ogg"));
         Put(h, "p", "b.ogg", Path.Combine(Media.Dir, "long01.ogg"));
         Put(c, "q", "x.ogg", Path.Combine(Media.Dir, "long01.ogg"));
-        using var host = new GameProcess(h, "--host 7763");
-        using var cl = new GameProcess(c, "--client 7763");
+        int port = GameProcess.FreePort();
+        using var host = new GameProcess(h, "--host " + port);
+        using var cl = new GameProcess(c, "--client " + port);
         host.Expect("Client 1 runs Boombox Controller");
         host.Terminal("command box pack p", "dispatched");
         cl.Expect(@"\[chat\] Boombox: Could not play a: you don't have this file in your local folder");

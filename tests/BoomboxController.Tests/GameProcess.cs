@@ -179,6 +179,16 @@ public sealed class GameProcess : IDisposable
         return dir;
     }
 
+    /// <summary>A loopback port that is free now, for a lobby of stand-in games.</summary>
+    public static int FreePort()
+    {
+        var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
     public static string RepoRoot
     {
         get

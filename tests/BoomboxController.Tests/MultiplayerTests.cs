@@ -16,15 +16,6 @@ public class MultiplayerTests
 {
     private const string Yt = "command box play https://www.youtube.com/watch?v=";
 
-    private static int Port()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     private static GameProcess Game(string args, params (string, string)[] settings) =>
         new(GameProcess.NewGameDir(true, settings), args);
 
@@ -48,7 +39,7 @@ public class MultiplayerTests
     [Fact]
     public void HandshakeAndLateJoinerHearsTheSameTrack()
     {
-        int port = Port();
+        int port = GameProcess.FreePort();
         using var host = Game("--host " + port);
         host.Expect("Multiplayer sync ready \\(host\\)");
         host.Send("terminal " + Yt + "long01");
@@ -65,7 +56,7 @@ public class MultiplayerTests
     [Fact]
     public void ClientCommandsAreHeardOnEveryPeer()
     {
-        int port = Port();
+        int port = GameProcess.FreePort();
         using var host = Game("--host " + port);
         using var client = Game("--client " + port);
         client.Expect("sync active");
@@ -87,7 +78,7 @@ public class MultiplayerTests
     [Fact]
     public void HostWaitsForLoadReportsOrTheTimeout()
     {
-        int port = Port();
+        int port = GameProcess.FreePort();
         using var host = Game("--host " + port);
         using var peer = new Peer(port);
         peer.Send(1, Str("2.1.0"));
@@ -108,7 +99,7 @@ public class MultiplayerTests
     [Fact]
     public void HostRulesReachTheClientsChat()
     {
-        int port = Port();
+        int port = GameProcess.FreePort();
         using (Game("--host " + port, ("Multiplayer.OnlyHostCanControl", "true")))
         using (GameProcess c = Game("--client " + port))
         {
@@ -117,7 +108,7 @@ public class MultiplayerTests
             c.Expect("\\[chat\\] Boombox: Only the host may control the boombox");
         }
 
-        port = Port();
+        port = GameProcess.FreePort();
         using var host = Game("--host " + port, ("Boombox.AllowLocalTracks", "false"),
             ("Downloads.MaxPlaylistItems", "1"), ("Downloads.AllowedDomains", "youtube.com"));
         string dir = GameProcess.NewGameDir();
@@ -144,7 +135,7 @@ public class MultiplayerTests
     [Fact]
     public void SkipOfThreeNeedsAMajority()
     {
-        int port = Port();
+        int port = GameProcess.FreePort();
         using var host = Game("--host " + port);
         using var c1 = Game("--client " + port);
         using var c2 = Game("--client " + port);
@@ -165,7 +156,7 @@ public class MultiplayerTests
     [Fact]
     public void ClientOfAHostWithoutTheModPlaysAlone()
     {
-        int port = Port();
+        int port = GameProcess.FreePort();
         using var host = Game("--host " + port + " --vanilla");
         using var client = Game("--client " + port);
         var clock = Stopwatch.StartNew();
@@ -178,7 +169,7 @@ public class MultiplayerTests
     [Fact]
     public void DisconnectEndsTheSessionOnBothSides()
     {
-        int port = Port();
+        int port = GameProcess.FreePort();
         using var host = Game("--host " + port, ("Multiplayer.PrepareTimeout", "300"));
         using var c1 = Game("--client " + port);
         using var c2 = Game("--client " + port);
