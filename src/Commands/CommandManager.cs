@@ -28,13 +28,13 @@ namespace BoomboxController.Commands
             switch (name)
             {
                 case "bplay":
-                    Resolve(text, LooksLikeLink(text), false);
+                    WithTarget(target => Resolve(target, text, LooksLikeLink(text), false));
                     break;
                 case "bsearch":
-                    Resolve(text, false, false);
+                    WithTarget(target => Resolve(target, text, false, false));
                     break;
                 case "badd":
-                    Resolve(text, LooksLikeLink(text), true);
+                    WithTarget(target => Resolve(target, text, LooksLikeLink(text), true));
                     break;
                 case "bstop":
                     WithTarget(MultiplayerManager.RequestStop);
@@ -48,7 +48,7 @@ namespace BoomboxController.Commands
                     WithTarget(target => SetVolume(target, text));
                     break;
                 case "bpack":
-                    PlayPack(text);
+                    WithTarget(target => PlayPack(target, text));
                     break;
                 default:
                     ModLog.Warn("Unknown box action: " + name);
@@ -126,15 +126,8 @@ namespace BoomboxController.Commands
             return sb.ToString();
         }
 
-        private static void Resolve(string text, bool isLink, bool append)
+        private static void Resolve(BoomboxTrackPlayer target, string text, bool isLink, bool append)
         {
-            BoomboxTrackPlayer target = FindTarget();
-            if (target == null)
-            {
-                Say(Configs.lang.noBoombox.Value);
-                return;
-            }
-
             // Checked before resolving, so an old host does not cost a yt-dlp run for nothing.
             if (append && !MultiplayerManager.HostSupportsAppend)
             {
@@ -164,15 +157,8 @@ namespace BoomboxController.Commands
             SendTracksAsync(target, ct => Downloader.ResolveAsync(resolveTarget, ct), append).Forget("box " + text);
         }
 
-        private static void PlayPack(string name)
+        private static void PlayPack(BoomboxTrackPlayer target, string name)
         {
-            BoomboxTrackPlayer target = FindTarget();
-            if (target == null)
-            {
-                Say(Configs.lang.noBoombox.Value);
-                return;
-            }
-
             List<LocalLibrary.Pack> packs = LocalLibrary.GetPacks();
             LocalLibrary.Pack pack = packs.FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
             if (pack == null)

@@ -16,32 +16,19 @@ public static class ModLog
         _log = log;
     }
 
-    public static void Debug(string message)
-    {
-        if (_log != null) _log.LogDebug(message);
-        else Console.WriteLine("[Debug] " + message);
-    }
+    public static void Debug(string message) => Write(LogLevel.Debug, message);
 
-    public static void Info(string message)
-    {
-        if (_log != null) _log.LogInfo(message);
-        else Console.WriteLine("[Info] " + message);
-    }
+    public static void Info(string message) => Write(LogLevel.Info, message);
 
-    public static void Warn(string message)
-    {
-        if (_log != null) _log.LogWarning(message);
-        else Console.WriteLine("[Warning] " + message);
-    }
+    public static void Warn(string message) => Write(LogLevel.Warning, message);
 
-    public static void Error(string message)
-    {
-        if (_log != null) _log.LogError(message);
-        else Console.WriteLine("[Error] " + message);
-    }
+    public static void Error(string message) => Write(LogLevel.Error, message);
 
-    public static void Error(string message, Exception exception)
+    public static void Error(string message, Exception exception) => Write(LogLevel.Error, message + ": " + exception);
+
+    private static void Write(LogLevel level, string message)
     {
-        Error(message + ": " + exception);
+        if (_log != null) _log.Log(level, message);
+        else Console.WriteLine("[" + level + "] " + message);
     }
 }

@@ -26,7 +26,7 @@ namespace BoomboxController.Core
         {
             ct.ThrowIfCancellationRequested();
             var utf8 = new UTF8Encoding(false);
-            var info = new ProcessStartInfo(exe, arguments ?? string.Empty)
+            var info = new ProcessStartInfo(exe, arguments)
             {
                 UseShellExecute = false,
                 CreateNoWindow = true,

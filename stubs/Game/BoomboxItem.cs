@@ -73,20 +73,18 @@ public class BoomboxItem : GrabbableObject
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void PocketItem()
+    public void PocketItem()
     {
         // The game turns the music off when the boombox goes into a pocket.
         if (isPlayingMusic)
         {
             StartMusic(false, false);
         }
-
-        base.PocketItem();
     }
 
-    public override void ItemActivate(bool used, bool buttonDown = true)
+    public override void ItemActivate(bool used)
     {
-        base.ItemActivate(used, buttonDown);
+        base.ItemActivate(used);
         StartMusic(used);
     }
 

@@ -8,7 +8,6 @@ public class GrabbableObject : MonoBehaviour
     public Battery insertedBattery;
     public PlayerControllerB playerHeldBy;
     public bool isBeingUsed;
-    public bool isPocketed;
 
     public virtual void Start()
     {
@@ -45,31 +44,19 @@ public class GrabbableObject : MonoBehaviour
         isBeingUsed = false;
     }
 
-    public virtual void PocketItem()
-    {
-        isPocketed = true;
-    }
-
-    public virtual void ItemActivate(bool used, bool buttonDown = true)
+    public virtual void ItemActivate(bool used)
     {
         isBeingUsed = used;
-    }
-
-    public virtual void GrabItem()
-    {
-        isPocketed = false;
     }
 
     public virtual void DiscardItem()
     {
         playerHeldBy = null;
-        isPocketed = false;
     }
 }
 
 public class Item : ScriptableObject
 {
-    public string itemName;
     public bool requiresBattery;
     // Seconds of use that one full battery lasts.
     public float batteryUsage = 600f;

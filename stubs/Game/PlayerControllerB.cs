@@ -7,10 +7,8 @@ namespace GameNetcodeStuff
     public class PlayerControllerB : MonoBehaviour
     {
         public bool isTypingChat;
-        public string playerUsername = "Player";
         // What the player's view rests on (the game finds it by a ray cast; the stand-in's `look` sets it).
         public GameObject lookingAt;
-        public string cursorTip = "";
 
         private void Update()
         {
@@ -21,11 +19,10 @@ namespace GameNetcodeStuff
             }
         }
 
+        // The game shows its hover tip here; the stand-in has no screen to show it on.
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetHoverTipAndCurrentInteractTrigger()
         {
-            GrabbableObject item = lookingAt == null ? null : lookingAt.GetComponent<GrabbableObject>();
-            cursorTip = item == null ? "" : "Grab : [E]";
         }
     }
 }

@@ -21,13 +21,13 @@ public class CustomMessagingManager
     public void UnregisterNamedMessageHandler(string name) => _handlers.Remove(name);
 
     public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream,
-        NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        NetworkDelivery networkDelivery)
     {
         _manager.SendNamed(clientId, messageName, messageStream.ToArray());
     }
 
     public void SendNamedMessage(string messageName, IReadOnlyList<ulong> clientIds, FastBufferWriter messageStream,
-        NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
+        NetworkDelivery networkDelivery)
     {
         byte[] payload = messageStream.ToArray();
         foreach (ulong id in clientIds) _manager.SendNamed(id, messageName, payload);

@@ -17,13 +17,11 @@ public struct FastBufferWriter : IDisposable
 
     private readonly Buffer _b;
 
-    public FastBufferWriter(int size, Allocator allocator, int maxSize = -1)
+    public FastBufferWriter(int size, Allocator allocator, int maxSize)
     {
         // A maximum below the initial size means the buffer cannot grow.
         _b = new Buffer { Data = new byte[size], Max = Math.Max(size, maxSize) };
     }
-
-    public int Length => _b.Length;
 
     public byte[] ToArray() => _b.Data.AsSpan(0, _b.Length).ToArray();
 
@@ -54,8 +52,6 @@ public struct FastBufferWriter : IDisposable
 
     public void WriteValueSafe(ulong value) => BinaryPrimitives.WriteUInt64LittleEndian(Take(8), value);
 
-    public void WriteValueSafe(float value) => BinaryPrimitives.WriteSingleLittleEndian(Take(4), value);
-
     public void WriteValueSafe(double value) => BinaryPrimitives.WriteDoubleLittleEndian(Take(8), value);
 
     public void WriteValueSafe(string value, bool oneByteChars = false)
@@ -72,7 +68,7 @@ public struct FastBufferWriter : IDisposable
     }
 }
 
-public struct FastBufferReader : IDisposable
+public struct FastBufferReader
 {
     // Shared like the writer's, so a copy passed on reads on from the same position.
     private sealed class Buffer
@@ -86,19 +82,6 @@ public struct FastBufferReader : IDisposable
     public FastBufferReader(byte[] buffer, Allocator allocator)
     {
         _b = new Buffer { Data = buffer };
-    }
-
-    public FastBufferReader(FastBufferWriter writer, Allocator allocator) : this(writer.ToArray(), allocator)
-    {
-    }
-
-    public int Length => _b.Data.Length;
-
-    public int Position => _b.Position;
-
-    // Managed memory: nothing to free.
-    public void Dispose()
-    {
     }
 
     private ReadOnlySpan<byte> Take(long count)
@@ -117,8 +100,6 @@ public struct FastBufferReader : IDisposable
     public void ReadValueSafe(out int value) => value = BinaryPrimitives.ReadInt32LittleEndian(Take(4));
 
     public void ReadValueSafe(out ulong value) => value = BinaryPrimitives.ReadUInt64LittleEndian(Take(8));
-
-    public void ReadValueSafe(out float value) => value = BinaryPrimitives.ReadSingleLittleEndian(Take(4));
 
     public void ReadValueSafe(out double value) => value = BinaryPrimitives.ReadDoubleLittleEndian(Take(8));
 

@@ -29,8 +29,6 @@ public class NetworkManager : MonoBehaviour
 
     public bool IsListening { get; private set; }
     public bool IsServer { get; private set; }
-    public bool IsHost => IsServer;
-    public bool IsClient => IsListening;
     public ulong LocalClientId { get; private set; }
     public IReadOnlyList<ulong> ConnectedClientsIds => _clientIds;
     public CustomMessagingManager CustomMessagingManager { get; private set; }

@@ -1,10 +1,10 @@
 // Stands in for small Unity Netcode and Unity.Collections types: NetworkDelivery, NetworkTime, Allocator.
 namespace Unity.Netcode
 {
-    // Loopback TCP is reliable and ordered, so every delivery mode behaves the same.
+    // Loopback TCP is reliable and ordered, as this mode asks.
     public enum NetworkDelivery
     {
-        Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced
+        ReliableFragmentedSequenced
     }
 
     public readonly struct NetworkTime(double time)
@@ -18,6 +18,6 @@ namespace Unity.Collections
     // Buffers are managed arrays here, so the allocator is only carried along.
     public enum Allocator
     {
-        Invalid, None, Temp, TempJob, Persistent
+        None, Temp
     }
 }

@@ -88,7 +88,7 @@ namespace StandInGame
         }
 
         // Installs and loads the plug-in, builds the scene and starts the network; the scene starts with the first frame.
-        public static void Setup(string gameDir, int hostPort = 0, int clientPort = 0, bool vanilla = false)
+        public static void Setup(string gameDir, int hostPort, int clientPort, bool vanilla)
         {
             Paths.SetGameRoot(gameDir);
             string pluginDir = Path.Combine(Paths.PluginPath, "BoomboxController");
@@ -114,7 +114,6 @@ namespace StandInGame
             for (int i = 0; i < Players.Length; i++)
             {
                 Players[i] = new GameObject("Player" + i).AddComponent<PlayerControllerB>();
-                Players[i].playerUsername = "Player #" + i;
             }
 
             gameNet.localPlayerController = Players[0];
@@ -165,7 +164,6 @@ namespace StandInGame
             BoomboxItem box = go.AddComponent<BoomboxItem>();
             box.boomboxAudio = audio;
             box.itemProperties = ScriptableObject.CreateInstance<Item>();
-            box.itemProperties.itemName = "Boombox";
             box.itemProperties.requiresBattery = true;
             box.insertedBattery = new Battery(false, 1f);
             box.musicAudios = musicClips;
@@ -251,9 +249,7 @@ namespace StandInGame
                     Box(rest).insertedBattery.charge = 0f;
                     break;
                 case "grab":
-                    BoomboxItem grabbed = Box(rest);
-                    grabbed.playerHeldBy = local;
-                    grabbed.GrabItem();
+                    Box(rest).playerHeldBy = local;
                     break;
                 case "drop":
                     Box(rest).DiscardItem();

@@ -27,14 +27,6 @@ namespace UnityEngine
             return true;
         }
 
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int start = offsetSamples * channels, n = Math.Max(0, Math.Min(data.Length, _data.Length - start));
-            Array.Copy(_data, start, data, 0, n);
-            Array.Clear(data, n, data.Length - n);
-            return true;
-        }
-
         internal float Sample(int frame, int channel) =>
             frame < 0 || frame >= samples ? 0f : _data[frame * channels + Math.Min(channel, channels - 1)];
 
@@ -120,7 +112,7 @@ namespace UnityEngine
         }
     }
 
-    public class AudioSource : Behaviour
+    public class AudioSource : Component
     {
         private float _time, _volume = 1f;
         private bool _timeSet;
@@ -129,9 +121,6 @@ namespace UnityEngine
         public float pitch { get; set; } = 1f;
         public bool loop { get; set; }
         public bool isPlaying { get; private set; }
-
-        // The stand-in game's status shows the last one-shot sound.
-        public AudioClip LastOneShot { get; private set; }
 
         public float volume
         {
@@ -164,13 +153,10 @@ namespace UnityEngine
             _timeSet = false;
         }
 
-        public void Pause()
+        // Nothing is heard.
+        public void PlayOneShot(AudioClip clip)
         {
-            isPlaying = false;
-            _timeSet = true;
         }
-
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1f) => LastOneShot = clip;
 
         // The most recent samples up to the play head, times the volume; zeros when silent.
         public void GetOutputData(float[] samples, int channel)
@@ -187,7 +173,7 @@ namespace UnityEngine
 
         internal void Advance(float deltaTime)
         {
-            if (!isPlaying || destroyed || gameObject?.activeInHierarchy == false) return;
+            if (!isPlaying || destroyed) return;
             if (clip == null)
             {
                 Stop();

@@ -15,7 +15,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public string displayName { get; }
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool isPressed => pressedFrame == Time.frameCount;
     }
 }
 

@@ -6,11 +6,6 @@ using StbImageSharp;
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequestAsyncOperation : AsyncOperation
-    {
-        public UnityWebRequest webRequest { get; internal set; }
-    }
-
     public abstract class DownloadHandler
     {
         internal abstract void Receive(string path);
@@ -18,7 +13,7 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, DataProcessingError }
 
         internal UnityWebRequest(string url, DownloadHandler handler)
         {
@@ -29,11 +24,10 @@ namespace UnityEngine.Networking
         public string url { get; }
         public Result result { get; private set; } = Result.InProgress;
         public string error { get; private set; }
-        public bool isDone { get; private set; }
         public DownloadHandler downloadHandler { get; }
 
         // Done at once on the calling thread; the operation's callbacks still wait for the next frame.
-        public UnityWebRequestAsyncOperation SendWebRequest()
+        public AsyncOperation SendWebRequest()
         {
             string path = null;
             if (Uri.TryCreate(url, UriKind.Absolute, out Uri uri) && uri.IsFile) path = uri.LocalPath;
@@ -55,8 +49,7 @@ namespace UnityEngine.Networking
                     error = "Data processing error: " + e.Message;
                 }
             }
-            isDone = true;
-            var op = new UnityWebRequestAsyncOperation { webRequest = this };
+            var op = new AsyncOperation();
             op.Finish();
             return op;
         }
@@ -92,7 +85,6 @@ namespace UnityEngine.Networking
 
     public class DownloadHandlerAudioClip : DownloadHandler
     {
-        public bool streamAudio { get; set; }
         public AudioClip audioClip { get; private set; }
 
         internal override void Receive(string path) => audioClip = AudioClip.Load(path);

@@ -34,8 +34,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) => !(a == b);
 
-        public static implicit operator bool(Object o) => Alive(o);
-
         public override bool Equals(object other) => this == other as Object;
 
         public override int GetHashCode() => _id;
@@ -67,22 +65,13 @@ namespace UnityEngine
             destroyed = true;
             lock (Live) Live.Remove(this);
         }
-
-        public static T[] FindObjectsOfType<T>() where T : Object
-        {
-            lock (Live)
-                return Live.OfType<T>().Where(o => o is not Component c || c.gameObject?.activeInHierarchy != false).ToArray();
-        }
-
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
     }
 
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Quad }
 
     public class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
-        private bool _active = true;
 
         public GameObject(string name = "GameObject")
         {
@@ -91,15 +80,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf => _active;
-        internal bool activeInHierarchy => _active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
-
-        public void SetActive(bool value)
-        {
-            _active = value;
-            if (value)
-                foreach (var b in components.OfType<MonoBehaviour>().ToList()) b.AwakeOnce();
-        }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -111,26 +91,12 @@ namespace UnityEngine
             if (c is MonoBehaviour b)
             {
                 lock (StandInEngine.Behaviours) StandInEngine.Behaviours.Add(b);
-                if (activeInHierarchy) b.AwakeOnce();
+                b.Send("Awake");
             }
             return c;
         }
 
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
-
-        public Component GetComponent(Type type) => components.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
-
-        public T GetComponentInChildren<T>()
-        {
-            T own = GetComponent<T>();
-            if (own != null) return own;
-            foreach (Transform child in transform.children)
-            {
-                T found = child.gameObject.GetComponentInChildren<T>();
-                if (found != null) return found;
-            }
-            return default;
-        }
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -157,8 +123,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
 
         internal override void DestroyNow()
         {
@@ -168,30 +132,18 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-
     public class Coroutine
     {
-        internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
+        internal IEnumerator routine;
         internal MonoBehaviour owner;
         internal Func<bool> waitUntil;
         internal bool finished;
         internal int lastFrame = -1;
     }
 
-    public sealed class WaitForSeconds
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) => this.seconds = seconds;
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new();
-        private bool _awoken;
         internal bool started;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
 
@@ -223,19 +175,9 @@ namespace UnityEngine
             }
         }
 
-        internal void AwakeOnce()
-        {
-            if (_awoken) return;
-            _awoken = true;
-            Send("Awake");
-        }
-
-        internal bool Runs => !destroyed && enabled && gameObject.activeInHierarchy;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            var co = new Coroutine { owner = this };
-            co.stack.Push(routine);
+            var co = new Coroutine { routine = routine, owner = this };
             coroutines.Add(co);
             StandInEngine.Step(co);
             return co;
@@ -258,7 +200,7 @@ namespace UnityEngine
         {
             if (destroyed) return;
             StopAllCoroutines();
-            if (_awoken) Send("OnDestroy");
+            Send("OnDestroy");
             lock (StandInEngine.Behaviours) StandInEngine.Behaviours.Remove(this);
             base.DestroyNow();
         }
@@ -292,35 +234,30 @@ namespace UnityEngine
             set => localRotation = _parent is null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
+        // A new parent keeps the world pose, as the engine does.
         public Transform parent
         {
             get => _parent;
-            set => SetParent(value, true);
-        }
-
-        public void SetParent(Transform newParent, bool worldPositionStays = true)
-        {
-            Vector3 pos = position, scale = lossyScale;
-            Quaternion rot = rotation;
-            _parent?.children.Remove(this);
-            _parent = newParent;
-            newParent?.children.Add(this);
-            if (!worldPositionStays) return;
-            position = pos;
-            rotation = rot;
-            localScale = _parent is null ? scale : Vector3.Unscale(scale, _parent.lossyScale);
+            set
+            {
+                Vector3 pos = position, scale = lossyScale;
+                Quaternion rot = rotation;
+                _parent?.children.Remove(this);
+                _parent = value;
+                value?.children.Add(this);
+                position = pos;
+                rotation = rot;
+                localScale = _parent is null ? scale : Vector3.Unscale(scale, _parent.lossyScale);
+            }
         }
 
         public Transform Find(string childName) => children.FirstOrDefault(c => c.name == childName);
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
     }
 
     public static class Time
     {
         public static int frameCount => StandInEngine.frame;
         public static float deltaTime => StandInEngine.delta;
-        public static float time => (float)StandInEngine.clock;
         public static float unscaledTime => (float)StandInEngine.clock;
         public static float realtimeSinceStartup => (float)StandInEngine.clock;
         public static double realtimeSinceStartupAsDouble => StandInEngine.clock;
@@ -344,7 +281,6 @@ namespace UnityEngine
         }
 
         public static void Log(object message) => Write("Log", message);
-        public static void LogWarning(object message) => Write("Warning", message);
         public static void LogError(object message) => Write("Error", message);
     }
 
@@ -354,7 +290,6 @@ namespace UnityEngine
         private bool _fired;
 
         public bool isDone { get; private set; }
-        public float progress => isDone ? 1f : 0f;
 
         // Subscribing after the callbacks fired calls the handler at once, as the engine does.
         public event Action<AsyncOperation> completed
@@ -420,13 +355,12 @@ namespace UnityEngine
                     lock (Behaviours) all = Behaviours.ToArray();
                     foreach (var b in all)
                     {
-                        if (!b.Runs || b.started) continue;
-                        b.AwakeOnce();
+                        if (b.destroyed || b.started) continue;
                         b.started = true;
                         b.Send("Start");
                     }
                     foreach (var b in all)
-                        if (b.started && b.Runs) b.Send("Update");
+                        if (b.started && !b.destroyed) b.Send("Update");
                     while (true)
                     {
                         AsyncOperation op;
@@ -439,12 +373,12 @@ namespace UnityEngine
                     }
                     foreach (var b in all)
                         foreach (var co in b.coroutines.ToArray())
-                            if (!b.destroyed && b.gameObject.activeInHierarchy && co.lastFrame != frame) Step(co);
+                            if (!b.destroyed && co.lastFrame != frame) Step(co);
                     AudioSource[] sources;
                     lock (Object.Live) sources = Object.Live.OfType<AudioSource>().ToArray();
                     foreach (var s in sources) s.Advance(deltaTime);
                     foreach (var b in all)
-                        if (b.started && b.Runs) b.Send("LateUpdate");
+                        if (b.started && !b.destroyed) b.Send("LateUpdate");
                 }
                 finally
                 {
@@ -464,48 +398,19 @@ namespace UnityEngine
         internal static void Step(Coroutine co)
         {
             if (co.finished || (co.waitUntil != null && !co.waitUntil())) return;
-            co.waitUntil = null;
             co.lastFrame = frame;
-            while (co.stack.Count > 0)
+            try
             {
-                IEnumerator top = co.stack.Peek();
-                bool more;
-                try
+                if (co.routine.MoveNext())
                 {
-                    more = top.MoveNext();
+                    // An async operation is waited for; null and anything else resume next frame.
+                    co.waitUntil = co.routine.Current is AsyncOperation op ? () => op.isDone : null;
+                    return;
                 }
-                catch (Exception e)
-                {
-                    Debug.LogError(e);
-                    more = false;
-                    co.stack.Clear();
-                    break;
-                }
-                if (!more)
-                {
-                    co.stack.Pop();
-                    continue;
-                }
-                switch (top.Current)
-                {
-                    case IEnumerator nested:
-                        co.stack.Push(nested);
-                        continue;
-                    case AsyncOperation op:
-                        co.waitUntil = () => op.isDone;
-                        return;
-                    case WaitForSeconds w:
-                        double until = clock + w.seconds;
-                        co.waitUntil = () => clock >= until;
-                        return;
-                    case Coroutine other:
-                        co.waitUntil = () => other.finished;
-                        return;
-                    default:
-                        // null and anything else: resume next frame.
-                        co.waitUntil = () => true;
-                        return;
-                }
+            }
+            catch (Exception e)
+            {
+                Debug.LogError(e);
             }
             co.finished = true;
             co.owner.coroutines.Remove(co);

@@ -40,19 +40,16 @@ namespace UnityEngine
     {
         public Material(Shader shader)
         {
-            this.shader = shader;
             name = shader == null ? "Material" : shader.name;
         }
 
         public Material(Material source)
         {
-            shader = source.shader;
             color = source.color;
             mainTexture = source.mainTexture;
             name = source.name;
         }
 
-        public Shader shader { get; set; }
         public Color color { get; set; } = Color.white;
         public Texture mainTexture { get; set; }
     }
@@ -91,11 +88,6 @@ namespace UnityEngine
                         if (_shared[i] != null) _shared[i] = new Material(_shared[i]) { name = _shared[i].name + " (Instance)" };
                 }
                 return (Material[])_shared.Clone();
-            }
-            set
-            {
-                _shared = (Material[])value.Clone();
-                _instanced = true;
             }
         }
 
