@@ -315,10 +315,11 @@ namespace StandInGame
             Transform quad = box.transform.Find("QuadBoombox");
             Texture picture = quad == null ? null : quad.GetComponent<MeshRenderer>().sharedMaterial.mainTexture;
             return string.Format(CultureInfo.InvariantCulture,
-                "boombox {0}: {1}, playing {2}, volume {3:0.00}, pitch {4:0.00}, scale {5}, colours {6}, picture {7}, battery {8}",
+                "boombox {0}: {1}, playing {2}, volume {3:0.00}, pitch {4:0.00}, scale {5}, colours {6}, picture {7}, battery {8}, last sound {9}",
                 number, box.isPlayingMusic ? "on" : "off", playing, audio.volume, audio.pitch, box.transform.localScale,
                 colours, picture == null ? "none" : picture.width + "x" + picture.height,
-                box.itemProperties.requiresBattery ? box.insertedBattery.charge.ToString("0%", CultureInfo.InvariantCulture) : "not needed");
+                box.itemProperties.requiresBattery ? box.insertedBattery.charge.ToString("0%", CultureInfo.InvariantCulture) : "not needed",
+                audio.LastOneShot == null ? "none" : audio.LastOneShot.name);
         }
     }
 }

@@ -153,9 +153,12 @@ namespace UnityEngine
             _timeSet = false;
         }
 
-        // Nothing is heard.
+        // Stand-in: nothing is heard; the last one-shot is kept for the stand-in game's status.
+        public AudioClip LastOneShot { get; private set; }
+
         public void PlayOneShot(AudioClip clip)
         {
+            LastOneShot = clip;
         }
 
         // The most recent samples up to the play head, times the volume; zeros when silent.

@@ -141,7 +141,11 @@ namespace UnityEngine
         internal int lastFrame = -1;
     }
 
-    public class MonoBehaviour : Component
+    public class Behaviour : Component
+    {
+    }
+
+    public class MonoBehaviour : Behaviour
     {
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new();
         internal bool started;

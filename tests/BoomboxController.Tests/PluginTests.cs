@@ -55,14 +55,14 @@ public class PluginTests
 
     [Theory]
     [InlineData("true", ": on, playing BoomboxSong")]
-    [InlineData("false", ": off, playing nothing")]
+    [InlineData("false", ": off, playing nothing.*last sound BoomboxStop")]
     public void PocketKeepsVanillaMusicOnlyWhenSet(string keep, string expected)
     {
         using var game = new GameProcess(GameProcess.NewGameDir(false, ("Boombox.KeepPlayingInPocket", keep)));
         game.Send("button", "wait 0.3");
         Assert.Contains(": on, playing BoomboxSong", game.Status());
         game.Send("pocket", "wait 0.3");
-        Assert.Contains(expected, game.Status());
+        Assert.Matches(expected, game.Status());
     }
 
     [Fact]
