@@ -823,6 +823,10 @@ public class MultiplayerManager : BoomboxController
     {
         SkipVotes.Remove(entry.State.BoomboxId);
         BoomboxState s = entry.State;
+        // Next or previous on a one-track queue keeps the index: a new generation (sent with the
+        // queue) makes every player load it anew and report, as for any other index.
+        bool reload = index == s.Index;
+        if (reload) s.Generation++;
         s.Index = index;
         s.Phase = PlaybackPhase.Loading;
         s.PlayWhenReady = keepPlaying;
@@ -831,7 +835,7 @@ public class MultiplayerManager : BoomboxController
 
         // Resets reports and the deadline, so every client must report again for the new index.
         entry.BeginLoad(Now, Cfg.prepareTimeout.Value);
-        BroadcastState(entry, false);
+        BroadcastState(entry, reload);
     }
 
     /// <summary>Periodic: start tracks, detect end of track, send keep-alive state.</summary>
@@ -982,13 +986,16 @@ public class MultiplayerManager : BoomboxController
         }
         else
         {
-            // End of playlist: rewind to the first track and stay paused.
+            // End of playlist: rewind to the first track and stay paused. A one-track queue keeps
+            // its index, so a new generation makes the players report the clip length again.
+            bool reload = s.Index == 0;
+            if (reload) s.Generation++;
             s.Index = 0;
             s.Phase = PlaybackPhase.Paused;
             s.PausedPosition = 0;
             s.PlayWhenReady = false;
             entry.BeginLoad(now, Cfg.prepareTimeout.Value);
-            BroadcastState(entry, false);
+            BroadcastState(entry, reload);
         }
     }
 

@@ -85,6 +85,20 @@ public class AudioTests
     }
 
     [Fact]
+    public void OneFilePackEndsAgainAfterTheButton()
+    {
+        string dir = GameProcess.NewGameDir();
+        Put(dir, "one", "a.ogg", Path.Combine(Media.Dir, "mix", "n1.ogg"));
+        using var g = new GameProcess(dir);
+        g.Terminal("command box pack one", "dispatched");
+        Poll(g, "on, playing a at");
+        Poll(g, "off, playing nothing");
+        g.Send("button");
+        Poll(g, "on, playing a at");
+        Poll(g, "off, playing nothing");
+    }
+
+    [Fact]
     public void LocalTracksGoByHashAndLeavingStopsThem()
     {
         string h = GameProcess.NewGameDir(), c = GameProcess.NewGameDir();

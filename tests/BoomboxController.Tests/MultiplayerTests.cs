@@ -76,6 +76,22 @@ public class MultiplayerTests
     }
 
     [Fact]
+    public void SkipOnAOneTrackQueueRestartsItOnEveryPeer()
+    {
+        int port = GameProcess.FreePort();
+        using var host = Game("--host " + port);
+        using var client = Game("--client " + port);
+        client.Expect("sync active");
+        host.Send("terminal " + Yt + "long01");
+        Until(client, "playing Endless Drone at [4-9]");
+        var clock = Stopwatch.StartNew();
+        client.Terminal("command box skip", "dispatched");
+        Until(client, "playing Endless Drone at [0-2]\\.");
+        Until(host, "playing Endless Drone at [0-2]\\.");
+        Assert.True(clock.Elapsed.TotalSeconds < 10);
+    }
+
+    [Fact]
     public void HostWaitsForLoadReportsOrTheTimeout()
     {
         int port = GameProcess.FreePort();
