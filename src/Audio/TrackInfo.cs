@@ -25,6 +25,8 @@ public class TrackDownloadException : Exception
 public sealed class TrackInfo
 {
     private const int MaxTitleLength = 100;
+    /// <summary>A tool's reason (kept up to 250 characters) fits whole, with the words around it.</summary>
+    public const int MaxErrorLength = 400;
     private static readonly Regex TagRegex = new Regex("<[^<>]*>", RegexOptions.Compiled);
 
     /// <summary>Names the cache files: file-name safe and the same for the same link or file.</summary>
@@ -97,7 +99,7 @@ public sealed class TrackInfo
     }
 
     /// <summary>Text safe for chat and the terminal: no rich-text tags or control characters.</summary>
-    public static string SanitizeTitle(string text)
+    public static string SanitizeTitle(string text, int maxLength = MaxTitleLength)
     {
         if (string.IsNullOrEmpty(text)) return string.Empty;
 
@@ -109,14 +111,14 @@ public sealed class TrackInfo
             text = TagRegex.Replace(text, string.Empty);
         } while (text != previous);
 
-        var sb = new StringBuilder(Math.Min(text.Length, MaxTitleLength * 2));
+        var sb = new StringBuilder(Math.Min(text.Length, maxLength * 2));
         foreach (char c in text)
         {
             if (!char.IsControl(c)) sb.Append(c);
         }
 
         string result = sb.ToString().Trim();
-        return result.Length > MaxTitleLength ? result.Substring(0, MaxTitleLength).TrimEnd() : result;
+        return result.Length > maxLength ? result.Substring(0, maxLength).TrimEnd() : result;
     }
 
     public static string ToHex(byte[] bytes)

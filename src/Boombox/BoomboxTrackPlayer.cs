@@ -619,7 +619,7 @@ namespace BoomboxController.Boombox
                 BoomboxController.Notify(
                     Configs.lang.downloadFailed.Value
                         .Replace("@1", track.DisplayName)
-                        .Replace("@2", TrackInfo.SanitizeTitle(LastError)),
+                        .Replace("@2", TrackInfo.SanitizeTitle(LastError, TrackInfo.MaxErrorLength)),
                     "Boombox");
                 // Playback may fall back to a vanilla song (see UpdatePlayback).
             }

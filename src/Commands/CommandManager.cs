@@ -203,7 +203,7 @@ namespace BoomboxController.Commands
 
             if (error != null)
             {
-                Say(Configs.lang.resolveFailed.Value.Replace("@1", TrackInfo.SanitizeTitle(error)));
+                Say(Configs.lang.resolveFailed.Value.Replace("@1", TrackInfo.SanitizeTitle(error, TrackInfo.MaxErrorLength)));
                 return;
             }
 

@@ -80,7 +80,8 @@ public class AudioTests
         Put(dir, "bad", "junk.ogg", junk);
         using var g = new GameProcess(dir);
         g.Terminal("command box pack bad", "dispatched");
-        g.Expect(@"\[chat\] Boombox: Could not play junk: ");
+        // ffmpeg's reason comes after the long path, and reaches the chat all the same.
+        g.Expect(@"\[chat\] Boombox: Could not play junk: ffmpeg conversion failed: .*junk\.ogg: \w");
         Poll(g, "on, playing BoomboxSong");
     }
 
