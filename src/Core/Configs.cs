@@ -48,7 +48,7 @@ public class Configs
     {
         body = file.Bind("Visual", "BodyColor", "#FFFFFF", "Colour of the boombox body (HTML colour).");
         otherelem = file.Bind("Visual", "DetailColor", "#1A1A1A", "Colour of the boombox details (HTML colour).");
-        visual = file.Bind("Visual", "Visuals", true, "Recolour the boombox and show back.jpg from the 1.x folder on its side.");
+        visual = file.Bind("Visual", "Visuals", true, "Recolour the boombox and show BepInEx/plugins/BoomboxController/back.jpg on its side.");
         pulseWithMusic = file.Bind("Visual", "PulseWithMusic", true, "The boombox pulses with the music.");
 
         requstbattery = file.Bind("Boombox", "RequireBattery", true, "The boombox needs battery charge to play.");

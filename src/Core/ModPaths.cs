@@ -27,8 +27,8 @@ public static class ModPaths
 
     public static string DenoPath => Path.Combine(ToolsDir, "deno.exe");
 
-    /// <summary>The 1.x mod folder: back.jpg and the 1.x tools lie directly in it.</summary>
-    public static string LegacyRootDir => Path.Combine(Paths.PluginPath, "BoomboxController-1.x");
+    /// <summary>As in 1.x, back.jpg and the 1.x tools lie directly in the mod's own folder.</summary>
+    public static string LegacyRootDir => PluginDir;
 
     public static string LegacyToolsDir => LegacyRootDir;
 

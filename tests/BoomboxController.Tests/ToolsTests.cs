@@ -102,8 +102,8 @@ public class ToolsTests : IDisposable
     [Fact]
     public void LegacyToolsMovedIn()
     {
-        string dir = GameProcess.NewGameDir(false), legacy = Path.Combine(dir, "BepInEx", "plugins", "BoomboxController-1.x");
-        Directory.CreateDirectory(legacy);
+        // 1.x kept them in the mod's folder itself.
+        string dir = GameProcess.NewGameDir(false), legacy = Path.Combine(dir, "BepInEx", "plugins", "BoomboxController");
         File.CreateSymbolicLink(Path.Combine(legacy, "ffmpeg.exe"), "/usr/bin/ffmpeg");
         File.CreateSymbolicLink(Path.Combine(legacy, "yt-dlp.exe"), Path.Combine(GameProcess.RepoRoot, "stubs", "yt-dlp", "yt-dlp.py"));
         // A fresh stamp: the moved-in yt-dlp may be old, so it is checked anyway.

@@ -23,7 +23,7 @@ public class VisualTests
 
     static void Jpg(string dir, string size)
     {
-        string path = Path.Combine(dir, "BepInEx", "plugins", "BoomboxController-1.x", "back.jpg");
+        string path = Path.Combine(dir, "BepInEx", "plugins", "BoomboxController", "back.jpg");
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         using var p = Process.Start("ffmpeg", "-v error -y -f lavfi -i color=c=red:s=" + size + " -frames:v 1 \"" + path + "\"")!;
         p.WaitForExit();
