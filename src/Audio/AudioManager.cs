@@ -126,19 +126,10 @@ public static class AudioManager
         return clip;
     }
 
+    // Only .ogg and .wav files get here: ffmpeg's output, or a local file loaded as it is.
     private static AudioType TypeOf(string path)
     {
-        switch (Path.GetExtension(path).ToLowerInvariant())
-        {
-            case ".ogg":
-                return AudioType.OGGVORBIS;
-            case ".wav":
-                return AudioType.WAV;
-            case ".mp3":
-                return AudioType.MPEG;
-            default:
-                return AudioType.UNKNOWN;
-        }
+        return Path.GetExtension(path).ToLowerInvariant() == ".wav" ? AudioType.WAV : AudioType.OGGVORBIS;
     }
 
     private static void Drop(SharedClip entry)

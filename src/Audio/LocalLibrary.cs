@@ -20,7 +20,6 @@ public static class LocalLibrary
     {
         public string FullPath;
         public string FileName;
-        public string Hash;
     }
 
     public sealed class Pack
@@ -88,7 +87,7 @@ public static class LocalLibrary
                 ct.ThrowIfCancellationRequested();
                 if (!AudioExtensions.Contains(file.Extension)) continue;
                 if (string.Equals(TryHash(file), hash, StringComparison.OrdinalIgnoreCase))
-                    return new Entry { FullPath = file.FullName, FileName = file.Name, Hash = hash.ToLowerInvariant() };
+                    return new Entry { FullPath = file.FullName, FileName = file.Name };
             }
 
             return null;

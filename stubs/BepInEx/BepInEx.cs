@@ -13,11 +13,17 @@ using UnityEngine;
 
 namespace BepInEx
 {
-    public class BepInPlugin(string GUID, string Name, string Version) : Attribute
+    public class BepInPlugin : Attribute
     {
-        public string GUID { get; } = GUID;
-        public string Name { get; } = Name;
-        public string Version { get; } = Version;
+        // The version is taken as the loader takes it; nothing here reads it.
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+        }
+
+        public string GUID { get; }
+        public string Name { get; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -38,8 +38,6 @@ namespace UnityEngine
 
         public override int GetHashCode() => _id;
 
-        public override string ToString() => name + " (" + GetType().FullName + ")";
-
         // Inside a frame the engine destroys at the frame's end; outside one, at once.
         public static void Destroy(Object obj)
         {
@@ -141,11 +139,7 @@ namespace UnityEngine
         internal int lastFrame = -1;
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         private static readonly Dictionary<(Type, string), MethodInfo> Messages = new();
         internal bool started;
@@ -267,12 +261,6 @@ namespace UnityEngine
         public static double realtimeSinceStartupAsDouble => StandInEngine.clock;
     }
 
-    public static class Application
-    {
-        public static event Action quitting;
-        internal static void RaiseQuitting() => quitting?.Invoke();
-    }
-
     public static class Debug
     {
         private static void Write(string level, object message)
@@ -381,8 +369,6 @@ namespace UnityEngine
                     AudioSource[] sources;
                     lock (Object.Live) sources = Object.Live.OfType<AudioSource>().ToArray();
                     foreach (var s in sources) s.Advance(deltaTime);
-                    foreach (var b in all)
-                        if (b.started && !b.destroyed) b.Send("LateUpdate");
                 }
                 finally
                 {
@@ -426,7 +412,6 @@ namespace UnityEngine
             lock (Behaviours) all = Behaviours.ToArray();
             foreach (var b in all)
                 if (!b.destroyed) b.Send("OnApplicationQuit");
-            Application.RaiseQuitting();
         }
     }
 }
