@@ -40,9 +40,8 @@ public class CommandTests
         g.Expect("Resolved 1 track\\(s\\) from ytsearch1:sunny day");
         g.Expect("Boombox 1: new queue of 1 track");
 
-        g.Send("grab 2", "wait 0.2");
-        g.Terminal("command box stop", "stopped");
-        Assert.Contains(": off, playing nothing", g.Status(2));
+        g.Send("grab 2", "wait 0.2", "terminal command box play https://youtu.be/abc123");
+        g.Expect("Boombox 2: new queue of 1 track");
     }
 
     [Fact]
@@ -91,8 +90,9 @@ public class CommandTests
         g.Send("terminal command box volume 30");
         g.Expect(Chat("Volume set to 30%"));
         Assert.Contains("volume 0.30", g.Status());
-        string save = Path.Combine(g.GameDir, "BepInEx", "plugins", "BoomboxController", "save.txt");
-        Assert.Contains("volume=0.3\n", File.ReadAllText(save));
+        Assert.Equal(0, g.Quit());
+        using var again = new GameProcess(g.GameDir);
+        Assert.Contains("volume 0.30", again.Status());
     }
 
     [Fact]
