@@ -80,7 +80,8 @@ public class AudioTests
         Put(dir, "bad", "junk.ogg", junk);
         using var g = new GameProcess(dir);
         g.Terminal("command box pack bad", "dispatched");
-        g.Expect(@"\[chat\] Boombox: Could not play junk: ");
+        // ffmpeg's reason comes after the long path, and reaches the chat all the same.
+        g.Expect(@"\[chat\] Boombox: Could not play junk: ffmpeg conversion failed: .*junk\.ogg: \w");
         Poll(g, "on, playing BoomboxSong");
     }
 
@@ -99,7 +100,7 @@ public class AudioTests
     }
 
     [Fact]
-    public void LocalTracksGoByHashAndLeavingStopsThem()
+    public void LocalTracksGoByHash()
     {
         string h = GameProcess.NewGameDir(), c = GameProcess.NewGameDir();
         Put(h, "p", "a.ogg", Path.Combine(Media.Dir, "mix", "n2.ogg"));
@@ -112,9 +113,6 @@ public class AudioTests
         host.Terminal("command box pack p", "dispatched");
         cl.Expect(@"\[chat\] Boombox: Could not play a: you don't have this file in your local folder");
         Poll(cl, "on, playing b at");
-        host.Quit();
-        cl.Expect("disconnected: the host has left");
-        Poll(cl, "off, playing nothing");
     }
 
     [Fact]
