@@ -242,7 +242,7 @@ namespace StandInGame
                         break;
                     }
 
-                    pressed.ItemActivate(!pressed.isBeingUsed);
+                    pressed.UseItem(!pressed.isBeingUsed);
                     break;
                 case "drain":
                     // The battery runs out during the next frame, as after a long use.

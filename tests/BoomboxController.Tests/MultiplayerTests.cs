@@ -76,6 +76,21 @@ public class MultiplayerTests
     }
 
     [Fact]
+    public void ClientsButtonPausesAndResumesTheHost()
+    {
+        int port = GameProcess.FreePort();
+        using var host = Game("--host " + port);
+        using var client = Game("--client " + port);
+        host.Send("terminal " + Yt + "long01");
+        Until(client, "playing Endless Drone");
+        double before = Pos(host.Status());
+        client.Send("button");
+        Until(host, "off, playing nothing");
+        client.Send("wait 3", "button");
+        Assert.InRange(Pos(Until(host, "playing Endless Drone")), before, before + 2.5);
+    }
+
+    [Fact]
     public void HostWaitsForLoadReportsOrTheTimeout()
     {
         int port = GameProcess.FreePort();
