@@ -62,8 +62,13 @@ public class MultiplayerTests
         client.Expect("sync active");
         client.Send("terminal " + Yt + "long01");
         host.Expect("new queue of 1 track\\(s\\) from client 1");
-        Until(host, "playing Endless Drone");
-        Until(client, "playing Endless Drone");
+        Until(host, "playing Endless Drone at [4-9]");
+        // A skip on a one-track queue starts it again on every peer, without waiting for the timeout.
+        var clock = Stopwatch.StartNew();
+        client.Terminal("command box skip", "dispatched");
+        Until(host, "playing Endless Drone at [0-2]\\.");
+        Until(client, "playing Endless Drone at [0-2]\\.");
+        Assert.True(clock.Elapsed.TotalSeconds < 10);
         client.Send("terminal command box add https://www.youtube.com/watch?v=abc123");
         host.Expect("client 1 appended 1 track");
         client.Send("wait 1");
@@ -76,19 +81,18 @@ public class MultiplayerTests
     }
 
     [Fact]
-    public void SkipOnAOneTrackQueueRestartsItOnEveryPeer()
+    public void ClientsButtonPausesAndResumesTheHost()
     {
         int port = GameProcess.FreePort();
         using var host = Game("--host " + port);
         using var client = Game("--client " + port);
-        client.Expect("sync active");
         host.Send("terminal " + Yt + "long01");
-        Until(client, "playing Endless Drone at [4-9]");
-        var clock = Stopwatch.StartNew();
-        client.Terminal("command box skip", "dispatched");
-        Until(client, "playing Endless Drone at [0-2]\\.");
-        Until(host, "playing Endless Drone at [0-2]\\.");
-        Assert.True(clock.Elapsed.TotalSeconds < 10);
+        Until(client, "playing Endless Drone");
+        double before = Pos(host.Status());
+        client.Send("button");
+        Until(host, "off, playing nothing");
+        client.Send("wait 3", "button");
+        Assert.InRange(Pos(Until(host, "playing Endless Drone")), before, before + 2.5);
     }
 
     [Fact]
