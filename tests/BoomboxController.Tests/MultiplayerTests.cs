@@ -112,6 +112,8 @@ public class MultiplayerTests
         peer.Send(15, state[2..18].Concat(new byte[] { 1 }).Concat(BitConverter.GetBytes(6.0)).ToArray());
         Until(host, "playing Sunny Day Song");
         Assert.DoesNotContain("load timeout", host.Output);
+        // The host reloads its one track and reports at once; the peer never does, so only the
+        // timeout starts it.
         host.Terminal("command box skip", "dispatched");
         host.Expect("load timeout reached, starting anyway", 40);
     }
