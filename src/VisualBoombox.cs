@@ -95,14 +95,15 @@ public static class VisualBoombox
             GameObject quad = GameObject.CreatePrimitive(PrimitiveType.Quad);
             quad.name = QuadName;
             quad.transform.localScale = new Vector3(0.8f, 0.38f, 0.001f);
-            quad.transform.localRotation = Quaternion.Euler(0f, -90f, 0f);
+            quad.transform.rotation = boombox.transform.rotation * Quaternion.Euler(0f, -90f, 0f);
             Vector3 center = boombox.transform.position;
-            // Assigning transform.parent keeps the world pose. The rotation, scale and offset
-            // above are therefore world-space values taken at this moment.
-            quad.transform.position = new Vector3(center.x - 0.179f, center.y, center.z);
+            // Assigning transform.parent keeps the world pose. The rotation and offset above turn
+            // with the boombox, and the scale is a world-space size taken at this moment.
+            quad.transform.position = center + boombox.transform.rotation * new Vector3(-0.179f, 0f, 0f);
             quad.transform.parent = boombox.transform;
 
-            BoxCollider collider = quad.GetComponent<BoxCollider>();
+            // A quad primitive comes with a mesh collider.
+            Collider collider = quad.GetComponent<Collider>();
             if (collider != null)
             {
                 collider.enabled = false;

@@ -404,6 +404,8 @@ namespace BoomboxController.Boombox
                 // clip.
                 _loadKey = null;
                 StopPitchDown();
+                // Released first: its Stop would cut off the stop sound's one-shot.
+                ReleaseClip();
                 if (wasAudible)
                 {
                     Source.Stop();
@@ -411,7 +413,6 @@ namespace BoomboxController.Boombox
                 }
 
                 _vanillaFallbackActive = false;
-                ReleaseClip();
                 Status = TrackLoadStatus.None;
                 // Turns the boombox off only when a custom queue was active, so vanilla playback
                 // on this boombox is left alone.
@@ -697,9 +698,9 @@ namespace BoomboxController.Boombox
                     position %= length;
                 }
 
-                // Within the last 50 ms the clip counts as finished and is not started or kept
-                // playing.
-                if (position >= length - 0.05)
+                // Within the last 50 ms a clip that does not loop counts as finished and is not
+                // started or kept playing.
+                if (!loopSingle && position >= length - 0.05)
                 {
                     if (IsCustomAudioPlaying)
                     {

@@ -70,6 +70,9 @@ public class MultiplayerManager : BoomboxController
     private static readonly Dictionary<ulong, float> LastRequestAt = new();
     private static readonly Dictionary<ulong, Version> ClientVersions = new();
     private static readonly Dictionary<ulong, SkipVote> SkipVotes = new();
+    // Outlives a stopped boombox's entry, so its next playlist doesn't reuse a generation that
+    // late load reports still carry.
+    private static readonly Dictionary<ulong, int> StoppedGenerations = new();
 
     /// <summary>Version the host said it runs (HelloAck). Null when the host has no mod.</summary>
     private static Version _hostVersion;
@@ -697,6 +700,7 @@ public class MultiplayerManager : BoomboxController
         s.PlayWhenReady = false;
 
         BroadcastState(entry, true);
+        StoppedGenerations[boomboxId] = s.Generation;
         ServerStates.Remove(boomboxId);
         SkipVotes.Remove(boomboxId);
     }
@@ -1005,7 +1009,10 @@ public class MultiplayerManager : BoomboxController
         {
             entry = new ServerEntry
             {
-                State = new BoomboxState { BoomboxId = boomboxId },
+                State = new BoomboxState
+                {
+                    BoomboxId = boomboxId, Generation = StoppedGenerations.GetValueOrDefault(boomboxId)
+                },
                 LastSeenPlayer = Now,
             };
             ServerStates[boomboxId] = entry;

@@ -157,6 +157,8 @@ namespace StandInGame
         {
             GameObject go = new GameObject("Boombox" + (Boomboxes.Count + 1));
             go.transform.position = new Vector3(Boomboxes.Count * 2f, 0f, 0f);
+            // Items land at any yaw; each further boombox is turned a quarter more.
+            go.transform.rotation = Quaternion.Euler(0f, Boomboxes.Count * 90f, 0f);
             AudioSource audio = go.AddComponent<AudioSource>();
             Shader shader = Shader.Find("HDRP/Lit");
             Color[] colours = { new Color(0.1f, 0.1f, 0.1f, 1f), new Color(0.5f, 0.5f, 0.5f, 1f), new Color(0.8f, 0.8f, 0.8f, 1f), new Color(0.6f, 0.1f, 0.1f, 1f) };
@@ -317,7 +319,7 @@ namespace StandInGame
             return string.Format(CultureInfo.InvariantCulture,
                 "boombox {0}: {1}, playing {2}, volume {3:0.00}, pitch {4:0.00}, scale {5}, colours {6}, picture {7}, battery {8}, last sound {9}",
                 number, box.isPlayingMusic ? "on" : "off", playing, audio.volume, audio.pitch, box.transform.localScale,
-                colours, picture == null ? "none" : picture.width + "x" + picture.height,
+                colours, picture == null ? "none" : picture.width + "x" + picture.height + " at " + quad.localPosition + ", collider " + (quad.GetComponent<Collider>().enabled ? "on" : "off"),
                 box.itemProperties.requiresBattery ? box.insertedBattery.charge.ToString("0%", CultureInfo.InvariantCulture) : "not needed",
                 audio.LastOneShot == null ? "none" : audio.LastOneShot.name);
         }

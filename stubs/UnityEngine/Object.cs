@@ -100,7 +100,7 @@ namespace UnityEngine
         {
             var go = new GameObject(type.ToString());
             go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" };
-            go.AddComponent<BoxCollider>();
+            go.AddComponent<MeshCollider>();
             return go;
         }
 

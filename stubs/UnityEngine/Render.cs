@@ -115,7 +115,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
     }
 
-    public class BoxCollider : Collider
+    public class MeshCollider : Collider
     {
     }
 }

@@ -62,7 +62,9 @@ public class VisualTests
         Assert.Contains("picture 800x300", g.Status());
         // A reload would refuse this one.
         Jpg(g.GameDir, "300x200");
-        Assert.All(Spawn(g), s => Assert.Contains("picture 800x300", s));
+        // Boombox 2 lies turned a quarter; its picture sits on the same side, and no collider
+        // of the picture's blocks the boombox.
+        Assert.All(Spawn(g), s => Assert.Contains("picture 800x300 at (-0.18, 0.00, 0.00), collider off", s));
         Assert.DoesNotContain(Refused, g.Output);
     }
 
