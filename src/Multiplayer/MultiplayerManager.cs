@@ -1011,7 +1011,8 @@ public class MultiplayerManager : BoomboxController
             {
                 State = new BoomboxState
                 {
-                    BoomboxId = boomboxId, Generation = StoppedGenerations.GetValueOrDefault(boomboxId)
+                    BoomboxId = boomboxId,
+                    Generation = StoppedGenerations.GetValueOrDefault(boomboxId),
                 },
                 LastSeenPlayer = Now,
             };
