@@ -26,13 +26,13 @@ public static class VisualBoombox
             // Unity's renderer.materials gives this renderer its own material instances, so
             // recolouring touches only this boombox. Slot 3 takes the body colour and slot 1 the
             // detail colour; an unparsable setting leaves that slot unchanged.
-            if (materials.Length > 3 && ColorUtility.TryParseHtmlString(Plugin.config.body.Value, out Color bodyColor))
+            if (materials.Length > 3 && ColorUtility.TryParseHtmlString(Plugin.config.bodyColor.Value, out Color bodyColor))
             {
                 materials[3].color = bodyColor;
             }
 
             if (materials.Length > 1 &&
-                ColorUtility.TryParseHtmlString(Plugin.config.otherelem.Value, out Color detailColor))
+                ColorUtility.TryParseHtmlString(Plugin.config.detailColor.Value, out Color detailColor))
             {
                 materials[1].color = detailColor;
             }

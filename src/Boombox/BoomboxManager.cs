@@ -99,7 +99,7 @@ namespace BoomboxController.Boombox
                 {
                     // Every Start writes the configured value, overriding whatever the item data
                     // held.
-                    __instance.itemProperties.requiresBattery = Plugin.config.requstbattery.Value;
+                    __instance.itemProperties.requiresBattery = Plugin.config.requireBattery.Value;
                 }
 
                 ApplySavedSettings(__instance);
@@ -133,7 +133,7 @@ namespace BoomboxController.Boombox
                 if (__instance == null) return true;
 
                 // Pocketing while playing: keep the music running.
-                if (!startMusic && _pocketing == __instance && Plugin.config.pocketitem.Value)
+                if (!startMusic && _pocketing == __instance && Plugin.config.keepPlayingInPocket.Value)
                 {
                     // Skipping the vanilla stop leaves the audio and the playing flags as they
                     // are.

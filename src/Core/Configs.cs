@@ -11,11 +11,11 @@ public class Configs
 {
     public static Lang lang;
 
-    public ConfigEntry<string> body;
-    public ConfigEntry<string> otherelem;
-    public ConfigEntry<bool> requstbattery;
+    public ConfigEntry<string> bodyColor;
+    public ConfigEntry<string> detailColor;
+    public ConfigEntry<bool> requireBattery;
     public ConfigEntry<bool> visual;
-    public ConfigEntry<bool> pocketitem;
+    public ConfigEntry<bool> keepPlayingInPocket;
     public ConfigEntry<bool> pulseWithMusic;
     public ConfigEntry<float> driftTolerance;
     public ConfigEntry<bool> fallbackToVanilla;
@@ -46,13 +46,13 @@ public class Configs
 
     public Configs(ConfigFile file)
     {
-        body = file.Bind("Visual", "BodyColor", "#FFFFFF", "Colour of the boombox body (HTML colour).");
-        otherelem = file.Bind("Visual", "DetailColor", "#1A1A1A", "Colour of the boombox details (HTML colour).");
+        bodyColor = file.Bind("Visual", "BodyColor", "#FFFFFF", "Colour of the boombox body (HTML colour).");
+        detailColor = file.Bind("Visual", "DetailColor", "#1A1A1A", "Colour of the boombox details (HTML colour).");
         visual = file.Bind("Visual", "Visuals", true, "Recolour the boombox and show BepInEx/plugins/BoomboxController/back.jpg on its side.");
         pulseWithMusic = file.Bind("Visual", "PulseWithMusic", true, "The boombox pulses with the music.");
 
-        requstbattery = file.Bind("Boombox", "RequireBattery", true, "The boombox needs battery charge to play.");
-        pocketitem = file.Bind("Boombox", "KeepPlayingInPocket", true, "Music keeps playing while the boombox is pocketed.");
+        requireBattery = file.Bind("Boombox", "RequireBattery", true, "The boombox needs battery charge to play.");
+        keepPlayingInPocket = file.Bind("Boombox", "KeepPlayingInPocket", true, "Music keeps playing while the boombox is pocketed.");
         autoPlayOnLoad = file.Bind("Boombox", "AutoPlayOnLoad", true, "Start playing as soon as a new queue is loaded.");
         loopQueue = file.Bind("Boombox", "LoopQueue", false, "Start the queue again after its last track.");
         fallbackToVanilla = file.Bind("Boombox", "FallbackToVanilla", true, "Play a vanilla song when a track cannot be loaded.");
