@@ -493,11 +493,11 @@ public class MultiplayerManager : BoomboxController
 
             LastRequestAt[sender] = now;
 
-            float radio = Cfg.commandRadius.Value;
+            float radius = Cfg.commandRadius.Value;
             // A radius of 0 or less turns the check off, and a player whose position cannot be
             // found is let through.
-            if (radio > 0f && TryGetPlayerPosition(sender, out Vector3 pos) &&
-                Vector3.Distance(pos, player.transform.position) > radio + 2f) // 2 m latency slack
+            if (radius > 0f && TryGetPlayerPosition(sender, out Vector3 pos) &&
+                Vector3.Distance(pos, player.transform.position) > radius + 2f) // 2 m latency slack
             {
                 SendNotice(sender, NoticeCode.Rejected, "too far from the boombox");
                 return false;
@@ -707,7 +707,6 @@ public class MultiplayerManager : BoomboxController
 
     private static void HandleFullStateRequest(ulong sender, ulong boomboxId)
     {
-        // ulong.MaxValue means "every boombox".
         foreach (KeyValuePair<ulong, ServerEntry> kv in ServerStates)
         {
             // ulong.MaxValue asks for every boombox, as sent after a Hello.
@@ -793,12 +792,12 @@ public class MultiplayerManager : BoomboxController
 
     private static List<ulong> EligibleVoters(BoomboxTrackPlayer player)
     {
-        float radio = Cfg.commandRadius.Value;
+        float radius = Cfg.commandRadius.Value;
         var ids = new List<ulong>();
         foreach (ulong id in ConnectedModdedClients())
         {
-            if (radio <= 0f || !TryGetPlayerPosition(id, out Vector3 pos) ||
-                Vector3.Distance(pos, player.transform.position) <= radio + 2f)
+            if (radius <= 0f || !TryGetPlayerPosition(id, out Vector3 pos) ||
+                Vector3.Distance(pos, player.transform.position) <= radius + 2f)
                 ids.Add(id);
         }
 
