@@ -722,12 +722,10 @@ namespace BoomboxController
             string target;
             if (isSearch)
             {
-                string q;
-                if (!TryBuildSearchQuery(url, out q, out reason))
+                if (!TryBuildSearchQuery(url, out target, out reason))
                 {
                     throw new TrackDownloadException(reason);
                 }
-                target = q;
             }
             else if (!TryParseAllowedUrl(url, out allowed, out reason))
             {
