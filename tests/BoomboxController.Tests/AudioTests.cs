@@ -11,7 +11,7 @@ using Xunit.Sdk;
 
 namespace BoomboxController.Tests;
 
-/// <summary>Issue 3: tracks, clips, local music and the track player's jobs.</summary>
+/// <summary>Tracks, clips, local music and the track player's jobs.</summary>
 public class AudioTests
 {
     static string Poll(GameProcess g, string re)

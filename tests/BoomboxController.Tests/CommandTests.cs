@@ -3,7 +3,7 @@ using Xunit;
 
 namespace BoomboxController.Tests;
 
-/// <summary>Issue 4: the `command box` subcommands on the stand-in game's terminal.</summary>
+/// <summary>The `command box` subcommands on the stand-in game's terminal.</summary>
 public class CommandTests
 {
     private static string Chat(string text) => @"^\[chat\] Boombox: .*" + text;

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace BoomboxController.Tests;
 
-/// <summary>Issue 6: a lobby of stand-in games over the stand-in Netcode.</summary>
+/// <summary>A lobby of stand-in games over the stand-in Netcode.</summary>
 public class MultiplayerTests
 {
     private const string Yt = "command box play https://www.youtube.com/watch?v=";

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace BoomboxController.Tests;
 
-/// <summary>Issue 2: the plug-in's start, the terminal, the boombox's start and keys.</summary>
+/// <summary>The plug-in's start, the terminal, the boombox's start and keys.</summary>
 public class PluginTests
 {
     private static string PluginDir(string dir) => Path.Combine(dir, "BepInEx", "plugins", "BoomboxController");

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace BoomboxController.Tests;
 
-/// <summary>Issue 5: the tools, Downloader and CacheManager as the plug-in calls them.</summary>
+/// <summary>The tools, Downloader and CacheManager as the plug-in calls them.</summary>
 public class ToolsTests : IDisposable
 {
     // Own media: playlist "pl" = a (4 s), b (70 s), c, d (4 s).

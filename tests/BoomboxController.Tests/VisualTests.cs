@@ -4,7 +4,7 @@ using Xunit;
 
 namespace BoomboxController.Tests;
 
-/// <summary>Issue 7: the boombox's colours and side picture.</summary>
+/// <summary>The boombox's colours and side picture.</summary>
 public class VisualTests
 {
     const string Refused = "back.jpg must be wider than it is tall";
