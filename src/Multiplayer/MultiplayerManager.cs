@@ -1380,8 +1380,7 @@ public class MultiplayerManager : BoomboxController
         {
             WriteHeader(ref writer, type);
             body(ref writer);
-            // Client id 0 is the server.
-            nm.CustomMessagingManager.SendNamedMessage(Channel, 0UL, writer, Delivery);
+            nm.CustomMessagingManager.SendNamedMessage(Channel, NetworkManager.ServerClientId, writer, Delivery);
         }
         catch (Exception ex)
         {
