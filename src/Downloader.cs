@@ -512,7 +512,7 @@ namespace BoomboxController
             using (var sha = SHA256.Create())
             using (var fs = File.OpenRead(file))
             {
-                actual = Audio.TrackInfo.ToHex(sha.ComputeHash(fs));
+                actual = TrackInfo.ToHex(sha.ComputeHash(fs));
             }
             // Hex case varies between publishers, so the comparison ignores case.
             return string.Equals(expected, actual, StringComparison.OrdinalIgnoreCase);
@@ -902,7 +902,7 @@ namespace BoomboxController
                     return cached;
                 }
                 var watch = System.Diagnostics.Stopwatch.StartNew();
-                string output = track.Source == Audio.TrackSource.Local
+                string output = track.Source == TrackSource.Local
                     ? await ProduceLocalAsync(track, ct).ConfigureAwait(false)
                     : ProduceRemote(track, ct);
                 ModLog.Info("Track ready in " + watch.Elapsed.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture) +
@@ -999,8 +999,8 @@ namespace BoomboxController
 
         private static async Task<string> ProduceLocalAsync(TrackInfo track, CancellationToken ct)
         {
-            Audio.LocalLibrary.Entry entry =
-                await Audio.LocalLibrary.FindByHashAsync(track.LocalHash, ct).ConfigureAwait(false);
+            LocalLibrary.Entry entry =
+                await LocalLibrary.FindByHashAsync(track.LocalHash, ct).ConfigureAwait(false);
             if (entry == null)
             {
                 throw new TrackDownloadException("you don't have this file in your local folder");
@@ -1013,7 +1013,7 @@ namespace BoomboxController
             {
                 return Transcode(entry.FullPath, track.Id, ct);
             }
-            if (Audio.AudioManager.IsDirectlyLoadable(entry.FullPath))
+            if (AudioManager.IsDirectlyLoadable(entry.FullPath))
             {
                 ModLog.Warn("ffmpeg missing; loading '" + entry.FileName + "' without conversion.");
                 // This returns the user's original file, not a cache entry, so callers must not

@@ -149,7 +149,7 @@ namespace BoomboxController.Boombox
                 // The local toggle runs first, then the change is sent. Returning false keeps
                 // vanilla from starting its own song on the same AudioSource.
                 player.HandleLocalToggle(startMusic, pitchDown);
-                Multiplayer.MultiplayerManager.OnVanillaToggle(player, startMusic);
+                MultiplayerManager.OnVanillaToggle(player, startMusic);
                 return false;
             }
             catch (Exception ex)
