@@ -1184,11 +1184,11 @@ public class MultiplayerManager : BoomboxController
 
     // ------------------------------------------------------------------ wire format
 
+    /// <summary>
+    /// These byte values are on the wire; renumbering breaks peers running other builds.
+    /// </summary>
     public enum MessageType : byte
     {
-        /// <summary>
-        /// These byte values are on the wire; renumbering breaks peers running other builds.
-        /// </summary>
         Hello = 1,
         HelloAck = 2,
 
@@ -1205,11 +1205,11 @@ public class MultiplayerManager : BoomboxController
         Notice = 30,
     }
 
+    /// <summary>
+    /// Byte values are on the wire, like MessageType.
+    /// </summary>
     public enum NoticeCode : byte
     {
-        /// <summary>
-        /// Byte values are on the wire, like MessageType.
-        /// </summary>
         OnlyHost = 1,
         Rejected = 2,
         LocalNotAllowed = 3,
