@@ -242,6 +242,7 @@ public class MultiplayerManager : BoomboxController
         _hostVersion = null;
         ClientVersions.Clear();
         SkipVotes.Clear();
+        StoppedGenerations.Clear();
     }
 
     private static void OnClientDisconnected(ulong clientId)
